@@ -163,6 +163,7 @@ namespace MoviNeoServerUpdater
                         updateUrl = updateUrl + "/" + m_serverVersionLookupFileName;
 
                         string tmpFileName = Path.Combine(m_downloadDir, m_serverVersionLookupFileName);
+                        Directory.CreateDirectory(m_downloadDir);
                         WebClient webclient = new WebClient();
 
                         webclient.DownloadFile(updateUrl, tmpFileName);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Microsoft.Win32;
 using Xunit;
 
@@ -14,13 +15,25 @@ namespace MoviNeoServerUpdater.Tests
     public class ServerUpdaterTests : IDisposable
     {
         private static readonly string LicenseKey = Environment.Is64BitOperatingSystem ? @"Software\Wow6432Node\MoviNeoLicenseService" : @"Software\MoviNeoLicenseService";
+        private readonly string m_downloadDir = Path.Combine(Path.GetDirectoryName(typeof(ServerUpdater).Assembly.Location), "download");
+        private readonly string m_serverDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly List<RegistryValue> m_registryValues = new List<RegistryValue>();
         private readonly List<string> m_log = new List<string>();
+
+        public ServerUpdaterTests()
+        {
+            Directory.CreateDirectory(m_serverDir);
+        }
 
         public void Dispose()
         {
             m_registryValues.Reverse();
             m_registryValues.ForEach(v => v.Dispose());
+            Directory.Delete(m_serverDir, true);
+            if (Directory.Exists(m_downloadDir))
+            {
+                Directory.Delete(m_downloadDir, true);
+            }
         }
 
         private void SetLicenseServerValue(string name, object value)
@@ -32,6 +45,25 @@ namespace MoviNeoServerUpdater.Tests
         {
             var updater = new ServerUpdater();
             updater.LogMsgEvent += (sender, msg) => m_log.Add(msg);
+            return updater;
+        }
+
+        private static string Entry(int updateID, string version, string md5 = "", string url = "")
+        {
+            return "<MoviNeoServer updateID=\"" + updateID + "\"><version>" + version + "</version><md5>" + md5 + "</md5><url>" + url + "</url></MoviNeoServer>";
+        }
+
+        /// <summary>
+        /// Serves the version list from a file:// folder named in the registry as the code also
+        /// accepts it, and searches from the given installed version.
+        /// </summary>
+        private ServerUpdater Search(string installed, out Version recommended, out bool moreUpdates, params string[] entries)
+        {
+            File.WriteAllText(Path.Combine(m_serverDir, "mneo_server_version_26.xml"), "<MoviNeoServerLookup>" + string.Concat(entries) + "</MoviNeoServerLookup>");
+            SetLicenseServerValue("updateUrl", new Uri(m_serverDir).AbsoluteUri + "/mneoversion.xml");
+            var updater = NewUpdater();
+            updater.InstalledServerVersion = Version.Parse(installed);
+            recommended = updater.DownloadServerVersionLookup(out moreUpdates);
             return updater;
         }
 
@@ -53,6 +85,37 @@ namespace MoviNeoServerUpdater.Tests
             SetLicenseServerValue("ServerVersion", "2.0.0.0");
             Assert.Null(NewUpdater().GetInstalledServerVersion());
             Assert.Contains(m_log, msg => msg.StartsWith("Installierte Serverversion konnte nicht ermittelt werden."));
+        }
+
+        [Fact]
+        public void DownloadServerVersionLookup_RecommendsNextUpdateID()
+        {
+            string[] list = { Entry(1, "2.0.0.0"), Entry(2, "2.1.0.0"), Entry(3, "2.2.0.0") };
+            Version recommended;
+            bool moreUpdates;
+
+            Search("2.0.0.0", out recommended, out moreUpdates, list);
+            Assert.Equal(new Version(2, 1, 0, 0), recommended);
+            Assert.True(moreUpdates);
+
+            Search("2.1.0.0", out recommended, out moreUpdates, list);
+            Assert.Equal(new Version(2, 2, 0, 0), recommended);
+            Assert.False(moreUpdates);
+
+            Search("2.2.0.0", out recommended, out moreUpdates, list);
+            Assert.Null(recommended);
+            Assert.False(moreUpdates);
+            Assert.Empty(m_log);
+        }
+
+        [Fact]
+        public void DownloadServerVersionLookup_WithoutUpdateUrl_FindsNothing()
+        {
+            SetLicenseServerValue("updateUrl", null);
+            var updater = NewUpdater();
+            updater.InstalledServerVersion = new Version(2, 0, 0, 0);
+            bool moreUpdates;
+            Assert.Null(updater.DownloadServerVersionLookup(out moreUpdates));
         }
     }
 
