@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using Ionic.Zip;
 using Microsoft.Win32;
 using Xunit;
 
@@ -67,6 +69,39 @@ namespace MoviNeoServerUpdater.Tests
             return updater;
         }
 
+        /// <summary>
+        /// Makes the package mneo_server_2_1.zip (or a file of that name that is no zip) and
+        /// searches from 2.0.0.0 against a list whose next entry names it.
+        /// </summary>
+        private ServerUpdater SearchPackage(bool zip, string md5 = null)
+        {
+            string package = Path.Combine(m_serverDir, "mneo_server_2_1.zip");
+            if (zip)
+            {
+                using (var archive = new ZipFile())
+                {
+                    archive.AddEntry("DB/mneo_db_script_2_1_0_0.sql", "SELECT 1;");
+                    archive.AddEntry("Server/setup.exe", "setup");
+                    archive.Save(package);
+                }
+            }
+            else
+            {
+                File.WriteAllText(package, "kein Zip");
+            }
+            Version recommended;
+            bool moreUpdates;
+            return Search("2.0.0.0", out recommended, out moreUpdates, Entry(1, "2.0.0.0"), Entry(2, "2.1.0.0", md5 ?? Md5(package), new Uri(package).AbsoluteUri));
+        }
+
+        private static string Md5(string path)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(path))).Replace("-", string.Empty).ToLowerInvariant();
+            }
+        }
+
         [Fact]
         public void IsMinimumNET47_ReadsFrameworkRelease()
         {
@@ -116,6 +151,48 @@ namespace MoviNeoServerUpdater.Tests
             updater.InstalledServerVersion = new Version(2, 0, 0, 0);
             bool moreUpdates;
             Assert.Null(updater.DownloadServerVersionLookup(out moreUpdates));
+        }
+
+        [Fact]
+        public void InstallSteps_DownloadCheckAndUnzipPackage()
+        {
+            bool md5Valid;
+            var updater = SearchPackage(true);
+
+            Assert.True(updater.DownloadRecommendedVersion(out md5Valid));
+            Assert.True(md5Valid);
+            Assert.True(updater.UnzipRecommendedVersion());
+            string extracted = Path.Combine(m_downloadDir, "mneo_server_2_1");
+            Assert.True(File.Exists(Path.Combine(extracted, "DB", "mneo_db_script_2_1_0_0.sql")));
+            Assert.True(File.Exists(Path.Combine(extracted, "Server", "setup.exe")));
+
+            SetLicenseServerValue("connectionString", "Data Source=dbhost;Initial Catalog=mneo;User ID=sa;Password=geheim");
+            updater.InitDbStringBuilder();
+            Assert.Equal("dbhost", updater.DbStringBuilder.DataSource);
+            Assert.Equal("mneo", updater.DbStringBuilder.InitialCatalog);
+            Assert.Equal("sa", updater.DbStringBuilder.UserID);
+            Assert.Equal("geheim", updater.DbStringBuilder.Password);
+        }
+
+        [Fact]
+        public void InstallSteps_WrongMd5IsReported()
+        {
+            bool md5Valid;
+            var updater = SearchPackage(true, "00000000000000000000000000000000");
+
+            Assert.True(updater.DownloadRecommendedVersion(out md5Valid));
+            Assert.False(md5Valid);
+        }
+
+        [Fact]
+        public void InstallSteps_PackageThatIsNoZipFailsToUnzip()
+        {
+            bool md5Valid;
+            var updater = SearchPackage(false);
+
+            Assert.True(updater.DownloadRecommendedVersion(out md5Valid));
+            Assert.False(updater.UnzipRecommendedVersion());
+            Assert.Contains(m_log, msg => msg.StartsWith("Fehler beim Enpacken der neuen MoviNeo-Serverversion."));
         }
     }
 
