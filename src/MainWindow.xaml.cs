@@ -126,7 +126,7 @@ namespace MoviNeoServerUpdater
             }
             else
             {
-                this.btn_searchNewVersion.IsEnabled = true;
+                this.btn_searchNewVersion.IsEnabled = false;
             }
         }
 

@@ -13,6 +13,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Xml;
 
@@ -160,7 +161,7 @@ namespace MoviNeoServerUpdater
                     string updateUrl = GetUpdateUrl();
                     if (!string.IsNullOrWhiteSpace(updateUrl))
                     {
-                        updateUrl = updateUrl + "/" + m_serverVersionLookupFileName;
+                        updateUrl = updateUrl + m_serverVersionLookupFileName;
 
                         string tmpFileName = Path.Combine(m_downloadDir, m_serverVersionLookupFileName);
                         Directory.CreateDirectory(m_downloadDir);
@@ -518,26 +519,30 @@ namespace MoviNeoServerUpdater
             try
             {
                 FileInfo file = new FileInfo(m_extractFolder + "\\DB\\mneo_db_script_" + m_recommendedServerVersion.ToString().Replace(".", "_") + ".sql");
-                var text = file.OpenText().ReadToEnd();
+                var text = File.ReadAllText(file.FullName);
 
                 if (string.IsNullOrWhiteSpace(text))
                 {
                     throw new Exception("Das Skript zur Datenbankaktualisierung konnte nicht gelesen werden.");
                 }
 
-                string sqlProg = text.Replace("GO\r\n", string.Empty).Replace("GO\n", string.Empty);
+                List<string> sqlProg = getBatches(text);
 
                 List<string> additionalScripts = getAdditionalScripts();
 
                 dbObj = new SqlConnection(m_dbStringBuilder.ToString());
-                sqlCmd = new SqlCommand(sqlProg, dbObj);
+                sqlCmd = new SqlCommand(string.Empty, dbObj);
                 sqlCmd.CommandTimeout = 0;
                 dbObj.Open();
 
                 sqlTrans = dbObj.BeginTransaction();
                 sqlCmd.Transaction = sqlTrans;
 
-                sqlCmd.ExecuteNonQuery();
+                foreach (string batch in sqlProg)
+                {
+                    sqlCmd.CommandText = batch;
+                    sqlCmd.ExecuteNonQuery();
+                }
 
                 foreach (string script in additionalScripts)
                 {
@@ -580,11 +585,25 @@ namespace MoviNeoServerUpdater
                 string path = m_extractFolder + "\\DB\\mneo_db_script_" + m_recommendedServerVersion.ToString().Replace(".", "_") + ".sql_" + i.ToString();
 
                 FileInfo file = new FileInfo(path);
-                var text = file.OpenText().ReadToEnd();
+                var text = File.ReadAllText(file.FullName);
 
-                scripts.Add(text.Replace("GO\r\n", string.Empty).Replace("GO\n", string.Empty));
+                scripts.AddRange(getBatches(text));
             }
             return scripts;
+        }
+
+        // A line holding only GO ends a batch; each batch is sent as a command of its own.
+        private static List<string> getBatches(string text)
+        {
+            List<string> batches = new List<string>();
+            foreach (string batch in Regex.Split(text, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+            {
+                if (!string.IsNullOrWhiteSpace(batch))
+                {
+                    batches.Add(batch);
+                }
+            }
+            return batches;
         }
 
         internal bool InstallMsi()
@@ -618,22 +637,27 @@ namespace MoviNeoServerUpdater
                 {
                     sc.ServiceName = name;
                     if (sc.Status == ServiceControllerStatus.Running)
+                    {
                         sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(2));
+                    }
                 }
             }
         }
 
         private bool killProcess(string name)
         {
+            bool killed = false;
             foreach (Process process in Process.GetProcesses())
             {
                 if (process.ProcessName.StartsWith(name))
                 {
                     process.Kill();
-                    return true;
+                    process.WaitForExit();
+                    killed = true;
                 }
             }
-            return false;
+            return killed;
         }
 
         //https://docs.microsoft.com/de-de/dotnet/framework/migration-guide/how-to-determine-which-versions-are-installed
