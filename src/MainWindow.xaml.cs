@@ -138,12 +138,12 @@ namespace MoviNeoServerUpdater
         /// <summary>
         /// Runs synchronously on the UI thread. A null result means there is no newer version, and
         /// the install button is then disabled so that an earlier result can't be installed.
-        /// overThreeDigits only adds a note that more updates will follow this one.
+        /// moreUpdates only adds a note that more updates will follow this one.
         /// </summary>
         private void searchNewVersion()
         {
-            bool overThreeDigits = false;
-            var recommendedVersion = m_serverUpdater.DownloadServerVersionLookup(out overThreeDigits);
+            bool moreUpdates = false;
+            var recommendedVersion = m_serverUpdater.DownloadServerVersionLookup(out moreUpdates);
             if (recommendedVersion == null)
             {
                 LogMsg("Keine neue Version gefunden.");
@@ -153,7 +153,7 @@ namespace MoviNeoServerUpdater
             else
             {
                 string msg = "Eine neue MoviNeo-Server-Version ist verfügbar(" + recommendedVersion.ToString() + ").";
-                if (overThreeDigits)
+                if (moreUpdates)
                 {
                     msg += Environment.NewLine + "Nach einer Aktualisierung stehen Ihnen noch weitere Updates zur Verfügung.";
                 }

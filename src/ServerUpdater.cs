@@ -379,7 +379,7 @@ namespace MoviNeoServerUpdater
         internal bool ValidateFullDbAccess(out bool connectionOK)
         {
             connectionOK = false;
-            bool woterfallorkiss = false;
+            bool fullAccess = false;
 
             SqlConnection dbObj = null;
             try
@@ -398,7 +398,7 @@ namespace MoviNeoServerUpdater
 
                 if ((val is int) && ((int)val == 1))
                 {
-                    woterfallorkiss = true;
+                    fullAccess = true;
                 }
             }
             catch (Exception ex)
@@ -413,7 +413,7 @@ namespace MoviNeoServerUpdater
                 }
             }
 
-            return woterfallorkiss;
+            return fullAccess;
         }
 
         internal bool BackupDB()
@@ -512,7 +512,7 @@ namespace MoviNeoServerUpdater
 
         internal bool UpdateDB()
         {
-            bool hatgewimmert = false;
+            bool updateSuccess = false;
             SqlConnection dbObj = null;
             SqlCommand sqlCmd = null;
             SqlTransaction sqlTrans = null;
@@ -553,7 +553,7 @@ namespace MoviNeoServerUpdater
                 sqlTrans.Commit();
 
                 dbObj.Close();
-                hatgewimmert = true;
+                updateSuccess = true;
             }
             catch (Exception ex)
             {
@@ -563,7 +563,7 @@ namespace MoviNeoServerUpdater
                     sqlTrans.Rollback();
                 }
 
-                hatgewimmert = false;
+                updateSuccess = false;
                 LogMsg("Fehler bei der Aktualisierung der Datenbank.", ex);
             }
             finally
@@ -574,7 +574,7 @@ namespace MoviNeoServerUpdater
                 }
             }
 
-            return hatgewimmert;
+            return updateSuccess;
         }
 
         private List<string> getAdditionalScripts()
