@@ -518,8 +518,7 @@ namespace MoviNeoServerUpdater
             SqlTransaction sqlTrans = null;
             try
             {
-                FileInfo file = new FileInfo(m_extractFolder + "\\DB\\mneo_db_script_" + m_recommendedServerVersion.ToString().Replace(".", "_") + ".sql");
-                var text = File.ReadAllText(file.FullName);
+                var text = File.ReadAllText(m_extractFolder + "\\DB\\mneo_db_script_" + m_recommendedServerVersion.ToString().Replace(".", "_") + ".sql");
 
                 if (string.IsNullOrWhiteSpace(text))
                 {
@@ -584,8 +583,7 @@ namespace MoviNeoServerUpdater
             {
                 string path = m_extractFolder + "\\DB\\mneo_db_script_" + m_recommendedServerVersion.ToString().Replace(".", "_") + ".sql_" + i.ToString();
 
-                FileInfo file = new FileInfo(path);
-                var text = File.ReadAllText(file.FullName);
+                var text = File.ReadAllText(path);
 
                 scripts.AddRange(getBatches(text));
             }
@@ -608,11 +606,8 @@ namespace MoviNeoServerUpdater
 
         internal bool InstallMsi()
         {
-            string strCmdText;
-
-            strCmdText = m_extractFolder + "\\Server\\setup.exe";
             Process command = new Process();
-            command.StartInfo.FileName = strCmdText;
+            command.StartInfo.FileName = m_extractFolder + "\\Server\\setup.exe";
 
             command.Start();
             command.WaitForExit();
